@@ -14,12 +14,17 @@ namespace Tests
     {
         private readonly Process _process;
 
-        public Game(string cfg = null, string vooCfg = null, string args = "")
+        public Game(string cfg = null, string vooCfg = null, string args = "", string pluginFile = null)
         {
             Folder = Path.Combine(Path.GetTempPath(), "litemirrors-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(Folder, "BepInEx", "config"));
             if (cfg != null) File.WriteAllText(CfgPath, cfg);
             if (vooCfg != null) File.WriteAllText(Path.Combine(Folder, "BepInEx", "config", "org.vam.offscreenoptimizer.cfg"), vooCfg);
+            if (pluginFile != null)
+            {
+                Directory.CreateDirectory(Path.Combine(Folder, "BepInEx", "plugins"));
+                File.WriteAllText(Path.Combine(Folder, "BepInEx", "plugins", pluginFile), "");
+            }
             var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
             {
                 WorkingDirectory = Folder,
@@ -55,10 +60,10 @@ namespace Tests
             return output.ToString();
         }
 
-        // Clicks the control drawn with this text (the n-th such) in the next frame and returns that frame's output.
+        // Draws a frame, then clicks its control with this text (the n-th such) in the next one; returns that one's output.
         public string Click(string text, int n = 0)
         {
-            Match m = Regex.Matches(Send("gui"), "^(\\d+) \\w+ \" ?" + Regex.Escape(text) + "\"", RegexOptions.Multiline)[n];
+            Match m = Regex.Matches(Send("frame\ngui"), "^(\\d+) \\w+ \" ?" + Regex.Escape(text) + "\"", RegexOptions.Multiline)[n];
             return Send("click " + m.Groups[1].Value + "\nframe");
         }
 
