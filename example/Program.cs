@@ -62,9 +62,9 @@ namespace Example
                 case "mirror": AddMirror(Vec(w, 1), Num(w[4])); break;
                 case "key": Input.keysDown.Add((KeyCode)Enum.Parse(typeof(KeyCode), w[1], true)); break;
                 case "mouse":
+                    if (w[3] != "down" && w[3] != "hold" && w[3] != "up") throw new FormatException();
                     // Screen pixels from the top left in, Unity's bottom-left origin out.
                     Input.mousePosition = new Vector3(Num(w[1]), Screen.height - Num(w[2]), 0f);
-                    if (w[3] != "down" && w[3] != "hold" && w[3] != "up") throw new FormatException();
                     Input.mouseDown = w[3] == "down";
                     Input.mouseHeld = w[3] != "up";
                     break;
