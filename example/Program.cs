@@ -102,8 +102,9 @@ namespace Example
                 foreach (KeyValuePair<string, Camera> cam in s_cameras)
                 {
                     List<MirrorReflection.Render> rs = s_mirrors[m].renders.Skip(before[m]).Where(r => r.camera == cam.Value).ToList();
+                    MirrorReflection.Render last = rs.LastOrDefault();
                     Console.WriteLine("mirror " + (m + 1) + " " + cam.Key + ": " + rs.Count + " renders" +
-                        (rs.Count > 0 ? ", last " + Quality(rs[rs.Count - 1].shadows, rs[rs.Count - 1].pixelLightCount, rs[rs.Count - 1].lodBias) + " msaa=" + rs[rs.Count - 1].antiAliasing : ""));
+                        (rs.Count > 0 ? ", last " + Quality(last.shadows, last.pixelLightCount, last.lodBias) + " msaa=" + last.antiAliasing : ""));
                 }
             Console.WriteLine("main view: " + Quality(QualitySettings.shadows, QualitySettings.pixelLightCount, QualitySettings.lodBias));
         }

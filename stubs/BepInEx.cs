@@ -61,12 +61,11 @@ namespace BepInEx.Bootstrap
 
         // Loads a plug-in as the loader does: its PluginInfo is listed first, then the plug-in is
         // created on the loader's GameObject (its Awake runs there), and only then is Instance set.
-        public static BaseUnityPlugin LoadPlugin(Type pluginType, GameObject manager)
+        public static void LoadPlugin(Type pluginType, GameObject manager)
         {
             var info = new PluginInfo { Metadata = (BepInPlugin)Attribute.GetCustomAttribute(pluginType, typeof(BepInPlugin)) };
             PluginInfos[info.Metadata.GUID] = info;
             info.Instance = (BaseUnityPlugin)manager.AddComponent(pluginType);
-            return info.Instance;
         }
     }
 }

@@ -90,7 +90,7 @@ namespace Tests
         [Fact]
         public void Reset_restores_every_setting_and_saves_at_once()
         {
-            var g = Open("ReflectionCost.LodBias = 1.5", "Overlay.PanelKey = F8");
+            var g = Open("ReflectionCost.LodBias = 1.5");
             g.Click("Disable shadows");
             g.Click("EN");
             string report = g.Click("Сбросить все настройки по умолчанию");
