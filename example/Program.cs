@@ -1,6 +1,7 @@
 // The start: does the host's part for the plug-in and no more. It plays the mod loader (loads the
 // plug-in, and the offscreen optimizer stand-in first with --voo) and the game (a 1920x1080 screen, a
-// camera, or two eye cameras with --vr, and one mirror), then runs frames on typed commands.
+// camera, or two eye cameras with --vr, or one camera for both eyes with --vr-both, and one mirror),
+// then runs frames on typed commands.
 // The game folder is the current directory.
 using System;
 using System.Collections.Generic;
@@ -16,7 +17,8 @@ namespace Example
     internal static class Program
     {
         private static readonly GameObject s_manager = new GameObject();
-        private static readonly List<KeyValuePair<string, Camera>> s_cameras = new List<KeyValuePair<string, Camera>>();
+        // Each eye that a camera draws in a frame, by the name that the report gives it.
+        private static readonly List<(string name, Camera camera, Camera.MonoOrStereoscopicEye eye)> s_cameras = new List<(string, Camera, Camera.MonoOrStereoscopicEye)>();
         private static readonly List<MirrorReflection> s_mirrors = new List<MirrorReflection>();
         private static double s_clock;
         private static int s_click = -1;
@@ -31,10 +33,17 @@ namespace Example
 
             if (args.Contains("--vr"))
             {
-                AddCamera("left", StereoTargetEyeMask.Left);
-                AddCamera("right", StereoTargetEyeMask.Right);
+                s_cameras.Add(("left", NewCamera(true, StereoTargetEyeMask.Left), Camera.MonoOrStereoscopicEye.Left));
+                s_cameras.Add(("right", NewCamera(true, StereoTargetEyeMask.Right), Camera.MonoOrStereoscopicEye.Right));
             }
-            else AddCamera("main", StereoTargetEyeMask.Both);
+            else if (args.Contains("--vr-both"))
+            {
+                // A headset's camera draws the left eye, then the right one, in each frame.
+                Camera both = NewCamera(true, StereoTargetEyeMask.Both);
+                s_cameras.Add(("left", both, Camera.MonoOrStereoscopicEye.Left));
+                s_cameras.Add(("right", both, Camera.MonoOrStereoscopicEye.Right));
+            }
+            else s_cameras.Add(("main", NewCamera(false, StereoTargetEyeMask.Both), Camera.MonoOrStereoscopicEye.Mono));
             PlaceCameras(new Vector3(0f, 1.6f, 0f), 0f);
             AddMirror(new Vector3(0f, 1.6f, 2f), 2f);
 
@@ -82,13 +91,14 @@ namespace Example
             for (int i = 0; i < count; i++)
             {
                 s_clock += 1.0 / 60.0;
-                Time.time = Time.unscaledTime = (float)s_clock;
+                Time.unscaledTime = (float)s_clock;
                 Time.unscaledDeltaTime = 1f / 60f;
                 s_manager.SendMessage("Update");
-                foreach (KeyValuePair<string, Camera> cam in s_cameras)
+                foreach (var cam in s_cameras)
                     foreach (MirrorReflection mirror in s_mirrors)
                     {
-                        Camera.current = cam.Value;
+                        Camera.current = cam.camera;
+                        cam.camera.stereoActiveEye = cam.eye;
                         mirror.OnWillRenderObject();
                     }
                 Camera.current = null;
@@ -99,11 +109,11 @@ namespace Example
                 Input.mouseDown = false;
             }
             for (int m = 0; m < s_mirrors.Count; m++)
-                foreach (KeyValuePair<string, Camera> cam in s_cameras)
+                foreach (var cam in s_cameras)
                 {
-                    List<MirrorReflection.Render> rs = s_mirrors[m].renders.Skip(before[m]).Where(r => r.camera == cam.Value).ToList();
+                    List<MirrorReflection.Render> rs = s_mirrors[m].renders.Skip(before[m]).Where(r => r.camera == cam.camera && r.eye == cam.eye).ToList();
                     MirrorReflection.Render last = rs.LastOrDefault();
-                    Console.WriteLine("mirror " + (m + 1) + " " + cam.Key + ": " + rs.Count + " renders" +
+                    Console.WriteLine("mirror " + (m + 1) + " " + cam.name + ": " + rs.Count + " renders" +
                         (rs.Count > 0 ? ", last " + Quality(last.shadows, last.pixelLightCount, last.lodBias) + " msaa=" + last.antiAliasing : ""));
                 }
             Console.WriteLine("main view: " + Quality(QualitySettings.shadows, QualitySettings.pixelLightCount, QualitySettings.lodBias));
@@ -125,21 +135,21 @@ namespace Example
             }
         }
 
-        private static void AddCamera(string name, StereoTargetEyeMask eye)
+        private static Camera NewCamera(bool stereo, StereoTargetEyeMask target)
         {
             Camera cam = new GameObject().AddComponent<Camera>();
-            cam.stereoEnabled = eye != StereoTargetEyeMask.Both;
-            cam.stereoTargetEye = eye;
-            s_cameras.Add(new KeyValuePair<string, Camera>(name, cam));
+            cam.stereoEnabled = stereo;
+            cam.stereoTargetEye = target;
+            return cam;
         }
 
         // Every camera stands at the same place, turned by yaw degrees about the vertical axis.
         private static void PlaceCameras(Vector3 position, float yaw)
         {
-            foreach (KeyValuePair<string, Camera> cam in s_cameras)
+            foreach (var cam in s_cameras)
             {
-                cam.Value.transform.position = position;
-                cam.Value.transform.rotation = Quaternion.AngleAxis(yaw, new Vector3(0f, 1f, 0f));
+                cam.camera.transform.position = position;
+                cam.camera.transform.rotation = Quaternion.AngleAxis(yaw, new Vector3(0f, 1f, 0f));
             }
         }
 

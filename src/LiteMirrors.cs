@@ -446,11 +446,13 @@ namespace LiteMirrors {
 
                 // Stereo slot: mono / left / right track independent update and motion state.
                 int slot = 0;
-                // stereoTargetEye Both or None fall into slot 0 together with mono cameras.
+                // stereoTargetEye None falls into slot 0 together with mono cameras. A camera that
+                // targets both eyes draws them one after the other, so the eye being drawn decides.
                 if (cam.stereoEnabled) {
                     var eye = cam.stereoTargetEye;
                     if (eye == StereoTargetEyeMask.Left) slot = 1;
                     else if (eye == StereoTargetEyeMask.Right) slot = 2;
+                    else if (eye == StereoTargetEyeMask.Both) slot = cam.stereoActiveEye == Camera.MonoOrStereoscopicEye.Right ? 2 : 1;
                 }
                 bool firstOfEye = !st.rendered[slot];
 
@@ -520,9 +522,9 @@ namespace LiteMirrors {
                         float intervalMs = Plugin.cfgMinUpdateIntervalMs.Value;
                         if (intervalMs > 0f) {
                             float intervalSec = intervalMs * 0.001f;
-                            // Time.time is scaled game time, so a paused or slowed timescale
-                            // stretches the real interval between updates.
-                            if (Time.time - st.lastRenderTime[slot] < intervalSec) return false;
+                            // Unscaled time, so a paused or slowed timescale does not stretch the
+                            // real interval between updates.
+                            if (Time.unscaledTime - st.lastRenderTime[slot] < intervalSec) return false;
                         }
                     }
                 }
@@ -531,7 +533,7 @@ namespace LiteMirrors {
                 // measured against the last render's recorded pose, not the last measured
                 // pose, so a slow continuous motion cannot slip through unnoticed.
                 st.rendered[slot] = true;
-                st.lastRenderTime[slot] = Time.time;
+                st.lastRenderTime[slot] = Time.unscaledTime;
                 st.lastCamPos[slot] = camPos;
                 st.lastCamRot[slot] = camRot;
                 st.poseValid[slot] = true;

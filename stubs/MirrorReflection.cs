@@ -10,6 +10,7 @@ public class MirrorReflection : MonoBehaviour
     public struct Render
     {
         public Camera camera;
+        public Camera.MonoOrStereoscopicEye eye;
         public ShadowQuality shadows;
         public int pixelLightCount;
         public float lodBias;
@@ -30,7 +31,7 @@ public class MirrorReflection : MonoBehaviour
         Camera cam = Camera.current;
         if (cam == null) return;
         CreateMirrorObjects();
-        bool rightEye = cam.stereoEnabled && cam.stereoTargetEye == StereoTargetEyeMask.Right;
+        bool rightEye = cam.stereoActiveEye == Camera.MonoOrStereoscopicEye.Right;
         RenderMirror(m_ReflectionCamera, cam, rightEye ? m_ReflectionTextureRight : m_ReflectionTextureLeft);
     }
 
@@ -49,6 +50,7 @@ public class MirrorReflection : MonoBehaviour
         renders.Add(new Render
         {
             camera = viewer,
+            eye = viewer.stereoActiveEye,
             shadows = QualitySettings.shadows,
             pixelLightCount = QualitySettings.pixelLightCount,
             lodBias = QualitySettings.lodBias,

@@ -118,8 +118,12 @@ namespace UnityEngine
 
         public bool stereoEnabled { get; set; }
         public StereoTargetEyeMask stereoTargetEye { get; set; } = StereoTargetEyeMask.Both;
+        // The eye being drawn now (set by whoever draws): Left or Right for a stereo camera, else Mono.
+        public MonoOrStereoscopicEye stereoActiveEye { get; set; } = MonoOrStereoscopicEye.Mono;
         public bool orthographic { get; set; }
         public float fieldOfView { get; set; } = 60f;
+
+        public enum MonoOrStereoscopicEye { Left = 0, Right = 1, Mono = 2 }
     }
 
     public enum StereoTargetEyeMask { None = 0, Left = 1, Right = 2, Both = 3 }
@@ -246,7 +250,6 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time { get; set; }
         public static float unscaledTime { get; set; }
         public static float unscaledDeltaTime { get; set; }
     }

@@ -5,10 +5,12 @@ namespace Tests
 {
     public class MirrorJobTests
     {
-        [Fact]
-        public void Throttle_renders_each_eye_every_33ms_while_still_and_every_frame_while_moving()
+        [Theory]
+        [InlineData("--vr")]
+        [InlineData("--vr-both")]
+        public void Throttle_renders_each_eye_every_33ms_while_still_and_every_frame_while_moving(string vr)
         {
-            var g = new Game(args: "--vr");
+            var g = new Game(args: vr);
             string first = g.Send("frame");
             Assert.Equal(1, Game.Renders(first, "left"));
             Assert.Equal(1, Game.Renders(first, "right"));
