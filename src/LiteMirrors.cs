@@ -580,10 +580,9 @@ namespace LiteMirrors {
 
         private static void CapAA(RenderTexture rt, int cap) {
             if (rt == null) return;
-            int cur = rt.antiAliasing;
             // antiAliasing is only lowered, never raised. Changing it is only possible before the
             // texture is created, which is why this runs right after CreateMirrorObjects.
-            if (cur > cap) rt.antiAliasing = cap;
+            if (rt.antiAliasing > cap) rt.antiAliasing = cap;
         }
     }
 }

@@ -123,9 +123,8 @@ namespace LiteMirrors
                 // GUI.color is global tint state, so it is restored before any controls are drawn.
                 GUI.color = prev;
 
-                float buttonWidth = S(22);
                 Rect langRect = new Rect(header.xMax - S(186), header.y + S(4), S(40), S(22));
-                Rect closeRect = new Rect(header.xMax - S(28), header.y + S(4), buttonWidth, S(22));
+                Rect closeRect = new Rect(header.xMax - S(28), header.y + S(4), S(22), S(22));
 
                 GUI.Label(new Rect(header.x + S(10), header.y + S(5), header.width - S(240), S(20)), "Lite Mirrors 1.0.1", _titleStyle);
             bool isRu = Plugin.cfgUiLang.Value == "ru";

@@ -303,8 +303,7 @@ namespace LiteMirrors
         {
             FieldInfo f = _vooType.GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
             if (f == null) return null;
-            object v = f.GetValue(null);
-            return v as string;
+            return f.GetValue(null) as string;
         }
 
         static Action TryAction(string name)
@@ -363,7 +362,7 @@ namespace LiteMirrors
         internal static void SetTheirPanelVisible(bool show)
         {
             if (!_patched) return;
-            try { _fShowOverlay.SetValue(_voo, (object)show); }
+            try { _fShowOverlay.SetValue(_voo, show); }
             catch (Exception e) { if (Plugin.Log != null) Plugin.Log.LogWarning("Lite Mirrors: VOO panel toggle failed: " + e.Message); }
         }
 
