@@ -54,7 +54,7 @@ namespace LiteMirrors {
         internal static ConfigEntry<string> cfgUiLang;
 
         private Harmony _harmony;
-        private static bool _hotkeyWarned;
+        private static bool _updateWarned;
         private static bool _uiWarned;
         private KeyCode _hotToggle = KeyCode.F6;
         private KeyCode _hotPanel = KeyCode.F8;
@@ -192,8 +192,8 @@ namespace LiteMirrors {
                 // after the last MarkUiDirty, because SaveOnConfigSet is off.
                 if (uiDirtyAt > 0f && Time.unscaledTime - uiDirtyAt > 0.5f) FlushConfig();
             } catch (Exception e) {
-                if (!_hotkeyWarned) {
-                    _hotkeyWarned = true;
+                if (!_updateWarned) {
+                    _updateWarned = true;
                     if (Log != null) Log.LogWarning("Update failed: " + e);
                 }
             }
