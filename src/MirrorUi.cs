@@ -126,7 +126,7 @@ namespace LiteMirrors
                 Rect langRect = new Rect(header.xMax - S(186), header.y + S(4), S(40), S(22));
                 Rect closeRect = new Rect(header.xMax - S(28), header.y + S(4), S(22), S(22));
 
-                GUI.Label(new Rect(header.x + S(10), header.y + S(5), header.width - S(240), S(20)), "Lite Mirrors 1.0.1", _titleStyle);
+                GUI.Label(new Rect(header.x + S(10), header.y + S(5), header.width - S(240), S(20)), Plugin.Name + " " + Plugin.Version, _titleStyle);
             bool isRu = Plugin.cfgUiLang.Value == "ru";
             if (GUI.Button(langRect, isRu ? "RU" : "EN", _smallButtonStyle))
             {
